@@ -936,7 +936,7 @@ namespace Microsoft.TalnoMex
 			}
 		}
 
-		private static string GetInstalledComponentLocation(string componentId)
+		internal static string GetInstalledComponentLocation(string componentId)
 		{
 			string compPath = null;
 			foreach (string prodId in Installer.ComponentClients(componentId))

@@ -306,8 +306,8 @@ namespace Microsoft.TalnoMex
 								ret = 0;
 							}
 
-							//If we do get an error, we want to report that error, even if we get NEEDS_REBOOT or ERROR_SUCCESS after that error.
-							if (ret == 0)
+							//If we do get an error, we want to report that error, even if we get NEEDS_REBOOT, ERROR_SUCCESS or another error after that error.
+							if (ret == 0 || oldRet != 0)
 								ret = oldRet;
 						}
 					}
