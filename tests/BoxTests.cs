@@ -24,9 +24,7 @@ namespace PatchExec.Tests
 
 					SetPendingRename(@"\??\C:\Windows\System32\MSI.DLL");
 					Assert.Equal(PatchRun.Code(-1), run.Run("/Q"));
-					Process process = run.Start();
-					PatchRun.Answer("Example Patch", "Escape");
-					Assert.Equal(PatchRun.Code(-1), PatchRun.Exit(process));
+					Assert.Equal(PatchRun.Code(-1), PatchRun.Answer(run.Start(), "Example Patch", "Escape"));
 				}
 				finally
 				{
@@ -40,9 +38,7 @@ namespace PatchExec.Tests
 		{
 			using (PatchRun run = new PatchRun())
 			{
-				Process process = run.Start("/Xf");
-				PatchRun.Answer("Error", "Return");
-				Assert.Equal(0, PatchRun.Exit(process));
+				Assert.Equal(0, PatchRun.Answer(run.Start("/Xf"), "Error", "Return"));
 			}
 		}
 
@@ -52,9 +48,7 @@ namespace PatchExec.Tests
 			using (PatchRun run = new PatchRun())
 			{
 				string msp = Path.Combine(run.Work, "typed.msp");
-				Process process = run.Start("/Xp");
-				PatchRun.Answer("Extract Patch", "ctrl+a", "type:" + msp, "Return");
-				Assert.Equal(0, PatchRun.Exit(process));
+				Assert.Equal(0, PatchRun.Answer(run.Start("/Xp"), "Extract Patch", "ctrl+a", "type:" + msp, "Return"));
 				ExtractionTests.AssertPatch(msp);
 			}
 		}

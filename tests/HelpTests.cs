@@ -12,9 +12,7 @@ namespace PatchExec.Tests
 		{
 			using (PatchRun run = new PatchRun())
 			{
-				System.Diagnostics.Process process = run.Start("/?");
-				PatchRun.Answer("Example Patch", "Return");
-				Assert.Equal(0, PatchRun.Exit(process));
+				Assert.Equal(0, PatchRun.Answer(run.Start("/?"), "Example Patch", "Return"));
 			}
 		}
 
@@ -28,9 +26,7 @@ namespace PatchExec.Tests
 		{
 			using (PatchRun run = new PatchRun())
 			{
-				System.Diagnostics.Process process = run.Start(args.Split(' '));
-				PatchRun.Answer("Example Patch", "Return");
-				Assert.Equal(PatchRun.Code(-1), PatchRun.Exit(process));
+				Assert.Equal(PatchRun.Code(-1), PatchRun.Answer(run.Start(args.Split(' ')), "Example Patch", "Return"));
 			}
 		}
 	}

@@ -137,9 +137,7 @@ namespace PatchExec.Tests
 
 				foreach (string option in new string[] { "/I", "/U" })
 				{
-					System.Diagnostics.Process process = run.Start(msp, option);
-					PatchRun.Answer("Example Patch", "Return");
-					Assert.Equal(PatchRun.Code(-1), PatchRun.Exit(process));
+					Assert.Equal(PatchRun.Code(-1), PatchRun.Answer(run.Start(msp, option), "Example Patch", "Return"));
 				}
 			}
 		}

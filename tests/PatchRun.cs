@@ -38,6 +38,8 @@ namespace PatchExec.Tests
 
 		static PatchRun()
 		{
+			if (Directory.Exists(Registry))
+				Directory.Delete(Registry, true);
 			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Registry);
 		}
 
@@ -138,7 +140,7 @@ namespace PatchExec.Tests
 
 		public static int Exit(Process process)
 		{
-			Assert.True(process.WaitForExit(120000), "PatchExec did not end");
+			Assert.True(process.WaitForExit(60000), "PatchExec did not end");
 			return process.ExitCode;
 		}
 
@@ -151,26 +153,30 @@ namespace PatchExec.Tests
 		}
 
 		/// <summary>
-		/// Waits for a window with this title, presses keys in it, and returns the text of the
-		/// window that xdotool found.
+		/// Answers the process's window with this title by pressing keys in it, again until the
+		/// process ends; returns its exit code.
 		/// </summary>
-		public static void Answer(string title, params string[] keys)
+		public static int Answer(Process process, string title, params string[] keys)
 		{
-			string window = Xdotool("search --sync --name \"^" + title + "$\"").Trim().Split('\n')[0];
-			Assert.NotEqual("", window);
-			foreach (string key in keys)
+			for (int attempt = 0; attempt < 30 && !process.WaitForExit(2000); attempt++)
 			{
-				if (key.StartsWith("type:"))
-					Xdotool("windowfocus --sync " + window + " type \"" + key.Substring(5) + "\"");
-				else
-					Xdotool("windowfocus --sync " + window + " key " + key);
-				System.Threading.Thread.Sleep(300);
+				string[] windows = Xdotool("search --onlyvisible --name \"^" + title + "$\"").Trim().Split('\n');
+				if (windows[0].Length == 0)
+					continue;
+				foreach (string key in keys)
+				{
+					if (key.StartsWith("type:"))
+						Xdotool("windowfocus --sync " + windows[0] + " type \"" + key.Substring(5) + "\"");
+					else
+						Xdotool("windowfocus --sync " + windows[0] + " key " + key);
+				}
 			}
+			return Exit(process);
 		}
 
 		public static string Xdotool(string args)
 		{
-			ProcessStartInfo psi = new ProcessStartInfo("timeout", "60 xdotool " + args);
+			ProcessStartInfo psi = new ProcessStartInfo("timeout", "20 xdotool " + args);
 			psi.UseShellExecute = false;
 			psi.RedirectStandardOutput = true;
 			using (Process process = Process.Start(psi))
