@@ -158,11 +158,13 @@ namespace PatchExec.Tests
 		/// </summary>
 		public static int Answer(Process process, string title, params string[] keys)
 		{
+			bool shown = false;
 			for (int attempt = 0; attempt < 30 && !process.WaitForExit(2000); attempt++)
 			{
 				string[] windows = Xdotool("search --onlyvisible --name \"^" + title + "$\"").Trim().Split('\n');
 				if (windows[0].Length == 0)
 					continue;
+				shown = true;
 				foreach (string key in keys)
 				{
 					if (key.StartsWith("type:"))
@@ -171,6 +173,7 @@ namespace PatchExec.Tests
 						Xdotool("windowfocus --sync " + windows[0] + " key " + key);
 				}
 			}
+			Assert.True(shown, "No window titled " + title);
 			return Exit(process);
 		}
 

@@ -140,11 +140,7 @@ namespace Microsoft.WindowsInstaller
 				if (value is Stream)
 				{
 					MemoryStream copy = new MemoryStream();
-					Stream stream = (Stream)value;
-					byte[] buffer = new byte[16 * 1024];
-					int read;
-					while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
-						copy.Write(buffer, 0, read);
+					((Stream)value).CopyTo(copy);
 					parameter.DbType = DbType.Binary;
 					parameter.Value = copy.ToArray();
 				}
