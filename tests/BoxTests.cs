@@ -58,7 +58,7 @@ namespace PatchExec.Tests
 		{
 			using (PatchRun run = new PatchRun())
 			{
-				run.WithoutStubs = true;
+				run.WithoutMsiexecOnPath = true;
 				Assert.Equal(2, run.Run("/Q"));
 				string log = File.ReadAllText(Path.Combine(run.Temp, "netfxsl.log"));
 				Assert.Contains("PatchExec: Unhandled Exception", log);

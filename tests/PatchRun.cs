@@ -33,8 +33,7 @@ namespace PatchExec.Tests
 		public readonly string Work;
 		public readonly string Temp;
 		public readonly string State;
-		public string PathPrefix;
-		public bool WithoutStubs;
+		public bool WithoutMsiexecOnPath;
 
 		static PatchRun()
 		{
@@ -75,8 +74,8 @@ namespace PatchExec.Tests
 		public void InstalledPatch(string productCode, string patchCode, string comments)
 		{
 			string package = Path.Combine(Folder, patchCode + ".msp");
-			Sql(package, "CREATE TABLE IF NOT EXISTS `_SummaryInformation` (`PID` INTEGER PRIMARY KEY, `Value`)");
-			Sql(package, "INSERT OR REPLACE INTO `_SummaryInformation` VALUES (6, ?)", comments);
+			Sql(package, "CREATE TABLE `_SummaryInformation` (`PID` INTEGER PRIMARY KEY, `Value`)");
+			Sql(package, "INSERT INTO `_SummaryInformation` VALUES (6, ?)", comments);
 			Sql(State, "INSERT INTO `Patches` VALUES (?, ?, ?)", productCode, patchCode, package);
 		}
 
@@ -114,19 +113,17 @@ namespace PatchExec.Tests
 			StringBuilder line = new StringBuilder("\"" + Exe + "\"");
 			foreach (string arg in args)
 				line.Append(" \"" + arg + "\"");
-			ProcessStartInfo psi = new ProcessStartInfo(WithoutStubs ? "mono" : Path.Combine(Root, "stubs/run"), line.ToString());
+			ProcessStartInfo psi = new ProcessStartInfo(WithoutMsiexecOnPath ? "mono" : Path.Combine(Root, "stubs/run"), line.ToString());
 			psi.UseShellExecute = false;
 			psi.WorkingDirectory = Work;
 			psi.EnvironmentVariables["MSI_STATE"] = State;
 			psi.EnvironmentVariables["TMPDIR"] = Temp;
 			psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
-			if (WithoutStubs)
+			if (WithoutMsiexecOnPath)
 			{
 				psi.EnvironmentVariables["MONO_IOMAP"] = "all";
 				psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(Root, "stubs/win32/lib");
 			}
-			if (PathPrefix != null)
-				psi.EnvironmentVariables["PATH"] = PathPrefix + ":" + psi.EnvironmentVariables["PATH"];
 			return Process.Start(psi);
 		}
 
