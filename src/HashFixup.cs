@@ -50,10 +50,12 @@ namespace Microsoft.TalnoMex
 						if (registered)
 							badHash[i] = Convert.ToInt32(part);
 					}
+					if (!registered)
+						continue;
 					int[] newHash = new int[4];
 					Installer.GetFileHash(path, newHash);
-					if (!registered || (badHash[0] == newHash[0] && badHash[1] == newHash[1] &&
-						badHash[2] == newHash[2] && badHash[3] == newHash[3]))
+					if (badHash[0] == newHash[0] && badHash[1] == newHash[1] &&
+						badHash[2] == newHash[2] && badHash[3] == newHash[3])
 						continue;
 
 					FixupRecord fixup = new FixupRecord(targetProduct.ProductCode, file.FileKey,
