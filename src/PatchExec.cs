@@ -314,7 +314,7 @@ namespace Microsoft.TalnoMex
 						return (int)ReturnValues.Failure;
 					}
 
-					switch (Char.ToLower(arg[1], CultureInfo.CurrentUICulture))
+					switch (Char.ToLower(arg[1], CultureInfo.InvariantCulture))
 					{
 						case '?':
 							KillPleaseWaitDialog();
@@ -501,7 +501,7 @@ namespace Microsoft.TalnoMex
 			}
 			catch (Exception ex)
 			{
-				int num = 0;
+				int num = (int)ReturnValues.Failure;
 
 				try
 				{
@@ -761,9 +761,12 @@ namespace Microsoft.TalnoMex
 				if (stream == null)
 					throw new FileNotFoundException("Could not find resource stream: " + resourceName);
 
-				record[1] = streamName;
-				record[2] = stream;
-				db.Execute(string.Format("INSERT INTO `{0}` (`Name`, `Data`) VALUES (?, ?)", tableName), record);
+				using (stream)
+				{
+					record[1] = streamName;
+					record[2] = stream;
+					db.Execute(string.Format("INSERT INTO `{0}` (`Name`, `Data`) VALUES (?, ?)", tableName), record);
+				}
 			}
 		}
 

@@ -484,9 +484,9 @@ namespace Microsoft.TalnoMex
 			if ( currentVersionString == null )
 				return false;
 
-			// A target version that System.Version cannot parse, such as a single number, throws
-			// here.
-			Version targetVersionObject = new Version( targetVersion );
+			// System.Version needs a minor part, so a single number is given one; only the major
+			// part is compared then.
+			Version targetVersionObject = new Version( targetVersion.IndexOf( '.' ) < 0 ? targetVersion + ".0" : targetVersion );
 			Version currentVersionObject = new Version( currentVersionString );
 
 			// See how many digits the version string has.  I'm cheating here by
@@ -546,8 +546,8 @@ namespace Microsoft.TalnoMex
 			try
 			{
 				// Any condition type other than DbRowExists is loaded as an assembly by that name;
-				// its entry point receives the ProductCode and the data, and its result is
-				// converted to a boolean.
+				// its entry point receives the ProductCode and the data as its arguments, and its
+				// result is converted to a boolean.
 				asm = Assembly.Load( condType );
 			}
 			catch ( Exception )
@@ -556,7 +556,7 @@ namespace Microsoft.TalnoMex
 			}
 
 			if ( asm != null )
-				return Convert.ToBoolean( asm.EntryPoint.Invoke( null, new object [] { productCode, condData } ) );
+				return Convert.ToBoolean( asm.EntryPoint.Invoke( null, new object [] { new string [] { productCode, condData } } ) );
 
 			return false;
 		}

@@ -63,6 +63,10 @@ namespace PatchExec.Tests
 				string log = File.ReadAllText(Path.Combine(run.Temp, "netfxsl.log"));
 				Assert.Contains("PatchExec: Unhandled Exception", log);
 				Assert.Contains("Win32Exception", log);
+
+				// Any other error is a failure.
+				Assert.Equal(PatchRun.Code(-1), run.Run("/Xm:" + Path.Combine(run.Work, "no such folder/manifest.xml")));
+				Assert.Contains("DirectoryNotFoundException", File.ReadAllText(Path.Combine(run.Temp, "netfxsl.log")));
 			}
 		}
 

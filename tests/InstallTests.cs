@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using Xunit;
@@ -45,7 +46,8 @@ namespace PatchExec.Tests
 			{
 				using (PatchRun run = new PatchRun())
 				{
-					string package = run.Product(PatchRun.Legacy, "Example Legacy", "3.1.0", "1033", PatchRun.LegacyUpgradeCode);
+					// Its target version is the single number 3.
+					string package = run.Product(PatchRun.Legacy, "Example Legacy", "3.4.0", "1033", PatchRun.LegacyUpgradeCode);
 					if (property != null)
 						PatchRun.Sql(package, "INSERT INTO `Property` VALUES (?, '1')", property);
 					else
@@ -65,6 +67,26 @@ namespace PatchExec.Tests
 						Assert.Empty(run.PatchesOf(PatchRun.Legacy));
 					}
 				}
+			}
+		}
+
+		[Fact]
+		public void ConditionAssemblyGetsProductCodeAndDataAndDecidesTheMutation()
+		{
+			using (PatchRun run = new PatchRun())
+			{
+				run.Product(PatchRun.App, "Example App", "1.2.3", "1033", PatchRun.AppUpgradeCode);
+				run.Product(PatchRun.Tools, "Example Tools", "2.0", "1033", PatchRun.ToolsUpgradeCode);
+				string source = Path.Combine(run.Folder, "ExampleCondition.cs");
+				File.WriteAllText(source, "class ExampleCondition { static int Main(string[] args) { "
+					+ "System.IO.File.WriteAllText(\"condition.txt\", string.Join(\" \", args)); return 1; } }");
+				Process.Start("mcs", "-out:\"" + Path.Combine(run.Folder, "ExampleCondition.exe") + "\" \"" + source + "\"").WaitForExit();
+
+				Assert.Equal(0, run.Run("/Q"));
+
+				Assert.Equal(PatchRun.Tools + " TOOLSUPTODATE", File.ReadAllText(Path.Combine(run.Work, "condition.txt")));
+				Assert.Empty(run.PatchesOf(PatchRun.Tools));
+				Assert.Equal(new string[] { PatchRun.PatchGuid }, run.PatchesOf(PatchRun.App));
 			}
 		}
 

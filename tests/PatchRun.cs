@@ -119,6 +119,8 @@ namespace PatchExec.Tests
 			psi.EnvironmentVariables["MSI_STATE"] = State;
 			psi.EnvironmentVariables["TMPDIR"] = Temp;
 			psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
+			// Condition assemblies that a test builds into this run's folder load from there.
+			psi.EnvironmentVariables["MONO_PATH"] = Folder;
 			if (WithoutMsiexecOnPath)
 			{
 				psi.EnvironmentVariables["MONO_IOMAP"] = "all";
