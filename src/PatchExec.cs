@@ -187,7 +187,7 @@ namespace Microsoft.TalnoMex
 			for (int i = 0;i < values.Length && !bResult;i++) //It's possible for file to be present more than once
 			{
 				//Split each line based on '=' to get actual file full path to be renamed
-				string strVal = (String)values[i];
+				string strVal = values[i];
 			
 				sec = new char[1];
 				sec[0] = '=';
@@ -276,8 +276,6 @@ namespace Microsoft.TalnoMex
 
 				PatchManifest loadedManifest = Manifest;
 
-				bool optExtractManifest = false;
-				bool optExtractPatch = false;
 				bool optExtractFiles = false;
 
 				string patchInstallFile = null;
@@ -353,10 +351,9 @@ namespace Microsoft.TalnoMex
 								log = log.Substring(0, pos);
 							}
 							log = log.ToLower(CultureInfo.CurrentUICulture);
-							int i;
-							if ((i = log.IndexOf('d')) >= 0) listDetails = true;
-							if ((i = log.IndexOf('p')) >= 0) listProducts = true;
-							if ((i = log.IndexOf('f')) >= 0) listFiles = true;
+							if (log.IndexOf('d') >= 0) listDetails = true;
+							if (log.IndexOf('p') >= 0) listProducts = true;
+							if (log.IndexOf('f') >= 0) listFiles = true;
 							break;
 						case 'x':
 							string subarg;
@@ -497,7 +494,7 @@ namespace Microsoft.TalnoMex
 					PatchInfo.ListFiles(optQuiet, logFile);
 				}
 
-				return (int)result;
+				return result;
 			}
 			catch (Exception ex)
 			{
@@ -515,7 +512,7 @@ namespace Microsoft.TalnoMex
 				Win32Exception nativeEx = ex as Win32Exception;
 
 				if (nativeEx != null)
-					num = (int)nativeEx.NativeErrorCode;
+					num = nativeEx.NativeErrorCode;
 
 				KillPleaseWaitDialog();
 
@@ -716,7 +713,7 @@ namespace Microsoft.TalnoMex
 
 				foreach (TargetProduct product in targetProducts)
 				{
-					if (product.Disabled == bool.TrueString.ToString())
+					if (product.Disabled == bool.TrueString)
 						continue;
 
 					if (!recognizedProducts.Contains(product.ProductCode))
@@ -880,8 +877,6 @@ namespace Microsoft.TalnoMex
 			using (TextWriter writer = new StreamWriter(new FileStream(logfile, FileMode.Append), logEncoding))
 			{
 				PatchManifest manifest = PatchExec.Manifest;
-
-				string[] instProds = Installer.Products;
 
 				foreach (TargetFile file in manifest.TargetFiles)
 				{
