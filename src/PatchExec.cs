@@ -498,7 +498,7 @@ namespace Microsoft.TalnoMex
 			}
 			catch (Exception ex)
 			{
-				int num = (int)ReturnValues.Failure;
+				int exitCode = (int)ReturnValues.Failure;
 
 				try
 				{
@@ -506,17 +506,17 @@ namespace Microsoft.TalnoMex
 				}
 				catch(Exception)
 				{
-					num = (int)ReturnValues.LogFailure;
+					exitCode = (int)ReturnValues.LogFailure;
 				}
 				
 				Win32Exception nativeEx = ex as Win32Exception;
 
 				if (nativeEx != null)
-					num = nativeEx.NativeErrorCode;
+					exitCode = nativeEx.NativeErrorCode;
 
 				KillPleaseWaitDialog();
 
-				return num;
+				return exitCode;
 			}
 		}
 

@@ -334,13 +334,13 @@ namespace Microsoft.TalnoMex
 		private static string FindUnpatchGuids(string productCode, string replaceGuidList)
 		{
 			string[] installedPatches = Microsoft.WindowsInstaller.Installer.Patches(productCode);
-			foreach (string property in installedPatches)
+			foreach (string patchCode in installedPatches)
 			{
 				// A substring test, so a GUID already in the list is never appended twice;
 				// appended GUIDs follow each other with no separator.
-				if (replaceGuidList.IndexOf(property) < 0)
+				if (replaceGuidList.IndexOf(patchCode) < 0)
 				{
-					string localPath = Microsoft.WindowsInstaller.Installer.PatchInfo(property, 
+					string localPath = Microsoft.WindowsInstaller.Installer.PatchInfo(patchCode, 
 						Microsoft.WindowsInstaller.InstallProperty.LocalPackage);
 					Microsoft.WindowsInstaller.SummaryInfo summary = Microsoft.WindowsInstaller.Installer.SummaryInformation(localPath, 0);
 					try
@@ -349,7 +349,7 @@ namespace Microsoft.TalnoMex
 						// any case, are added to the replace list.
 						if (summary.Comments.ToLower(CultureInfo.InvariantCulture).IndexOf("uninstall") >= 0)
 						{
-							replaceGuidList += property;
+							replaceGuidList += patchCode;
 						}
 					}
 					finally
