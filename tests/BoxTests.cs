@@ -6,7 +6,7 @@ using Xunit;
 namespace PatchExec.Tests
 {
 	/// <summary>
-	/// Jobs 5, 7 and 9: the boxes and dialogs that other jobs show, and the error log.
+	/// The boxes and dialogs that the other options show, and the error log.
 	/// </summary>
 	public class BoxTests
 	{

@@ -4,7 +4,7 @@ using Xunit;
 namespace PatchExec.Tests
 {
 	/// <summary>
-	/// Job 5: extraction of the manifest and the patch.
+	/// Extraction of the manifest and the patch.
 	/// </summary>
 	public class ExtractionTests
 	{

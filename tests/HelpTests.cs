@@ -3,7 +3,7 @@ using Xunit;
 namespace PatchExec.Tests
 {
 	/// <summary>
-	/// Job 1: the usage box.
+	/// The usage box.
 	/// </summary>
 	public class HelpTests
 	{

@@ -7,7 +7,7 @@ using Xunit;
 namespace PatchExec.Tests
 {
 	/// <summary>
-	/// Jobs 2 and 3: installing the example patch, and an external .msp, on registered products.
+	/// Installing the example patch, and an external .msp, on registered products.
 	/// </summary>
 	public class InstallTests
 	{

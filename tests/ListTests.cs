@@ -4,7 +4,7 @@ using Xunit;
 namespace PatchExec.Tests
 {
 	/// <summary>
-	/// Job 6: the lists written into a log.
+	/// The lists written into a log.
 	/// </summary>
 	public class ListTests
 	{

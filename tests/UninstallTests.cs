@@ -5,7 +5,7 @@ using Xunit;
 namespace PatchExec.Tests
 {
 	/// <summary>
-	/// Job 4: uninstalling through the command registered under the patch's Uninstall key.
+	/// Uninstalling through the command registered under the patch's Uninstall key.
 	/// </summary>
 	public class UninstallTests
 	{
