@@ -307,7 +307,7 @@ namespace Microsoft.TalnoMex
 							}
 
 							//If we do get an error, we want to report that error, even if we get NEEDS_REBOOT, ERROR_SUCCESS or another error after that error.
-							if (ret == 0 || oldRet != 0)
+							if (oldRet != 0)
 								ret = oldRet;
 						}
 					}
